@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace SeraSetup;
+
+public partial class App : Application
+{
+}
