@@ -253,11 +253,11 @@ public partial class MainWindow : Window
     private static void CreateShortcut(string linkPath, string target, string workingDir)
     {
         var shellType = Type.GetTypeFromProgID("WScript.Shell") ?? throw new InvalidOperationException("Windows Script Host is not available.");
-        dynamic shell = null!;
-        dynamic shortcut = null!;
+        dynamic? shell = null;
+        dynamic? shortcut = null;
         try
         {
-            shell = Activator.CreateInstance(shellType)!;
+            shell = Activator.CreateInstance(shellType);
             if (shell == null) throw new InvalidOperationException("Could not create the shortcut.");
             shortcut = shell.CreateShortcut(linkPath);
             if (shortcut == null) throw new InvalidOperationException("Could not create the shortcut.");
