@@ -20,7 +20,7 @@ public partial class MainWindow : Window
     private bool _busy;
     private bool _installed;
     private bool _launched;
-    private bool _webView2;
+    private bool _webView2Installed;
     private string _installDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "SeraBrowser");
 
     public MainWindow()
@@ -63,12 +63,12 @@ public partial class MainWindow : Window
 
     private void CheckPrereqs()
     {
-        _webView2 = IsWebView2Installed();
-        WebView2Pill.Text = _webView2 ? "WebView2 ready" : "WebView2 required";
-        WebView2Dot.Fill = new SolidColorBrush((Color)ColorConverter.ConvertFromString(_webView2 ? "#86EFAC" : "#FBBF24"));
-        WebView2Pill.Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString(_webView2 ? "#C7C0D4" : "#FBBF24"));
-        WebView2Help.Visibility = _webView2 ? Visibility.Collapsed : Visibility.Visible;
-        InstallButton.IsEnabled = _webView2;
+        _webView2Installed = IsWebView2Installed();
+        WebView2Pill.Text = _webView2Installed ? "WebView2 ready" : "WebView2 required";
+        WebView2Dot.Fill = new SolidColorBrush((Color)ColorConverter.ConvertFromString(_webView2Installed ? "#86EFAC" : "#FBBF24"));
+        WebView2Pill.Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString(_webView2Installed ? "#C7C0D4" : "#FBBF24"));
+        WebView2Help.Visibility = _webView2Installed ? Visibility.Collapsed : Visibility.Visible;
+        InstallButton.IsEnabled = _webView2Installed;
     }
 
     private static bool IsWebView2Installed()
@@ -104,13 +104,13 @@ public partial class MainWindow : Window
     private void Recheck_Click(object sender, RoutedEventArgs e)
     {
         CheckPrereqs();
-        if (_webView2) ErrorText.Visibility = Visibility.Collapsed;
+        if (_webView2Installed) ErrorText.Visibility = Visibility.Collapsed;
     }
 
     private async void Install_Click(object sender, RoutedEventArgs e)
     {
         if (_busy) return;
-        if (!_webView2)
+        if (!_webView2Installed)
         {
             ShowError("SeraBrowser needs the Microsoft WebView2 Runtime. Install it from the link, then press Recheck.");
             return;
